@@ -1,0 +1,9 @@
+namespace ObriNor.Model
+{
+    /// <summary>
+    /// The @ prefix lets the keyword async serve as the class name.
+    /// </summary>
+    class @async
+    {
+    }
+}
