@@ -90,7 +90,7 @@ namespace ObriNor.Model
 
         public async void DownloadLatestFirmware()
         {
-            HttpResponseMessage message = await UnitService.GetLatestFirmware();
+            object message = await UnitService.GetLatestFirmware();
             Console.WriteLine(message.GetType());
         }
     }

@@ -12,7 +12,7 @@
   See http://www.galasoft.ch/mvvm
 */
 
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 using GalaSoft.MvvmLight.Ioc;
 
 

@@ -703,7 +703,7 @@ namespace ObriNor.Model.Services
         {
             // Scanning is tried up to three times with a 0.1 second pause, since FindUnits throws
             // when no unit is found.
-            return Retry.Do(() => FindUnits(), TimeSpan.FromSeconds(0.1), maxAttemptCount: 3);
+            return Retry.Do(() => FindUnits(), TimeSpan.FromSeconds(0.1), retryCount: 3);
         }
 
         public static List<string> FindUnits()
