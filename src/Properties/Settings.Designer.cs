@@ -22,5 +22,14 @@ namespace ObriNor.Properties {
                 return defaultInstance;
             }
         }
+        
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("https://api.uploader.example/api")]
+        public string ServerURL {
+            get {
+                return ((string)(this["ServerURL"]));
+            }
+        }
     }
 }

@@ -18,10 +18,10 @@ namespace ObriNor.Model.Services
         public static readonly string LiveURL = "https://api.uploader.example/api";
 
         /// <summary>
-        /// BaseURL is fixed to LiveURL when the type loads and does not follow UserHomeServer, so
-        /// UtilServiceURL always points at the live server.
+        /// BaseURL is read from the ServerURL setting once, when the type loads, and does not follow
+        /// UserHomeServer, so UtilServiceURL always points at the configured server.
         /// </summary>
-        public static readonly string BaseURL = LiveURL;
+        public static readonly string BaseURL = Properties.Settings.Default.ServerURL;
         /// <summary>
         /// Static and built once at type load. It is the only address that does not depend on the
         /// user's home server, which lets it be called to find that server before UserHomeServer is
@@ -32,7 +32,7 @@ namespace ObriNor.Model.Services
         /// Every instance URL below reads this field each time it is read, so assigning a home
         /// server redirects all later calls. Values read before the change keep the old host.
         /// </summary>
-        public string UserHomeServer = LiveURL;
+        public string UserHomeServer = BaseURL;
 
         private readonly string LoginCall = "/webinterface/Login.php";        
         private readonly string UserServiceCall = "/webinterface/UserService.php";
