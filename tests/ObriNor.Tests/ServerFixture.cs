@@ -58,8 +58,12 @@ namespace ObriNor.Tests
             }
         }
 
+        /// <summary>
+        /// Stops the upload worker, a foreground thread, as the program does when it closes.
+        /// </summary>
         public void Dispose()
         {
+            UploadManager.Instance.Stop();
             Server.Stop();
         }
     }
