@@ -1,4 +1,5 @@
 using System.Windows;
+using System.Windows.Input;
 
 namespace ObriNor.View
 {
@@ -10,6 +11,14 @@ namespace ObriNor.View
         public MainWindow()
         {
             InitializeComponent();
+        }
+
+        /// <summary>
+        /// The window has no system title bar, so it is moved by dragging its own.
+        /// </summary>
+        private void TitleBarMouseLeftButtonDown(object sender, MouseButtonEventArgs e)
+        {
+            DragMove();
         }
     }
 }

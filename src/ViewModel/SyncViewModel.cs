@@ -338,6 +338,7 @@ namespace ObriNor.ViewModel
         private void USBEventArrived(object sender, System.Management.EventArrivedEventArgs e)
         {
             CheckUnits();
+            FirmwareManager.Instance.SearchForDFU();
         }
 
         private void CheckUnits()
@@ -764,8 +765,8 @@ namespace ObriNor.ViewModel
         }
 
         /// <summary>
-        /// Sync is complete once every pod is idle or in an error state; any other state means work
-        /// is still running.
+        /// Sync is complete once every pod has finished (Complete or NoNewSessions), is idle or is in
+        /// an error state; any other state means work is still running.
         /// </summary>
         private void CheckForCompletion()
         {
@@ -777,6 +778,8 @@ namespace ObriNor.ViewModel
                     switch (device.State)
                     {
                         case DeviceState.Empty:
+                        case DeviceState.Complete:
+                        case DeviceState.NoNewSessions:
                         case DeviceState.UnableToConnect:
                         case DeviceState.AwaitingData:
                         case DeviceState.Error:
