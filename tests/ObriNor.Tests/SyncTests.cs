@@ -37,7 +37,7 @@ namespace ObriNor.Tests
         public async Task NewSessionIsCompressedUploadedAndProcessed()
         {
             _server.LogIn();
-            var podID = Guid.NewGuid().ToString("N").Substring(0, 24).ToUpperInvariant();
+            var podID = TestPod.NewDeviceID();
             var pod = new TestPod();
             var device = await ScanNewPod(podID, pod);
 
@@ -66,7 +66,7 @@ namespace ObriNor.Tests
         public async Task ChunksTheServerHoldsAreNotSentAgain()
         {
             _server.LogIn();
-            var podID = Guid.NewGuid().ToString("N").Substring(0, 24).ToUpperInvariant();
+            var podID = TestPod.NewDeviceID();
 
             // An earlier, unfinished upload of the session left three chunks on the server.
             var earlier = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".zip");

@@ -23,6 +23,14 @@ namespace ObriNor.Tests
         public string Path { get; }
 
         /// <summary>
+        /// A 24-character device ID that the server has not seen yet.
+        /// </summary>
+        public static string NewDeviceID()
+        {
+            return Guid.NewGuid().ToString("N").Substring(0, 24).ToUpperInvariant();
+        }
+
+        /// <summary>
         /// Adds folder (e.g. Session0001) holding its conf file and one data file of dataSize
         /// bytes for each name given; returns the folder's path.
         /// </summary>

@@ -18,16 +18,11 @@ namespace ObriNor.Tests
             _server = server;
         }
 
-        private static string NewPodID()
-        {
-            return Guid.NewGuid().ToString("N").Substring(0, 24).ToUpperInvariant();
-        }
-
         [Fact]
         public async Task ChangedPlayerIsReturnedWhenThePodRegisters()
         {
             _server.LogIn();
-            var pod = NewPodID();
+            var pod = TestPod.NewDeviceID();
             Assert.Null((await UnitService.RegisterDevice(pod, "2.10")).Player);
 
             Assert.True(await UnitService.UpdateAssoicatedPlayer(703, pod));
@@ -41,14 +36,14 @@ namespace ObriNor.Tests
         public async Task RenamedPodReadsBackItsNameAndAnUnknownPodHasNone()
         {
             _server.LogIn();
-            var pod = NewPodID();
+            var pod = TestPod.NewDeviceID();
             await UnitService.RegisterDevice(pod, "2.10");
 
             Assert.True(await UnitService.SaveFriendlyNames(pod, "42"));
 
             Assert.Equal("42", (await UnitService.RequestFriendlyName(pod)).FriendlyName);
             Assert.Contains("42", await UnitService.GetFriendlyNames());
-            Assert.Null(await UnitService.RequestFriendlyName(NewPodID()));
+            Assert.Null(await UnitService.RequestFriendlyName(TestPod.NewDeviceID()));
         }
 
         [Fact]
