@@ -1,6 +1,5 @@
 // Stand-in of the home server: one session's upload as the stand-in keeps it in memory.
 using System.Collections.Generic;
-using System.Linq;
 using Newtonsoft.Json.Linq;
 
 namespace UploaderApi
@@ -28,7 +27,7 @@ namespace UploaderApi
                 ["deviceUUID"] = DeviceUUID,
                 ["format"] = Format,
                 ["folder"] = Folder,
-                ["chunks"] = new JArray(Chunks.Values.Cast<object>().ToArray())
+                ["chunks"] = new JArray(Chunks.Values)
             };
         }
     }

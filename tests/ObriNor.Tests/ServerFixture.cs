@@ -38,14 +38,14 @@ namespace ObriNor.Tests
         /// Logs in the way UserServices.Login does and keeps the session the way the login page
         /// does, since neither can run without WPF.
         /// </summary>
-        public void LogIn(string email = Email, string password = Password)
+        public void LogIn()
         {
             ApplicationStateManager.Instance.AppVersion = "5.69.0000";
             var handler = new HttpClientHandler { CookieContainer = new CookieContainer() };
             using (var client = new HttpClient(handler, false))
             {
                 client.DefaultRequestHeaders.Add("UploaderVersion", ApplicationStateManager.Instance.AppVersion);
-                var body = new StringContent(JsonConvert.SerializeObject(new { userName = email, password = password }));
+                var body = new StringContent(JsonConvert.SerializeObject(new { userName = Email, password = Password }));
                 var reply = client.PostAsync(ServiceLocations.Instance.LoginURL, body).Result;
                 var result = JsonConvert.DeserializeObject<ServiceResponse>(reply.Content.ReadAsStringAsync().Result);
                 Assert.Equal(1, result.Status);
