@@ -224,6 +224,9 @@ namespace ObriNor.ViewModel
 
             FirmwareManager.Instance.OnDeviceAdded += FirmwareManager_OnDeviceAdded;
             FirmwareManager.Instance.OnDeviceRemoved += FirmwareManager_OnDeviceRemoved;
+            // Closing the window from the system raises only Closing; the page may be built off the
+            // UI thread, so the handler is registered through the dispatcher.
+            Application.Current.Dispatcher.Invoke(() => { Application.Current.MainWindow.Closing += OnWindowClosing; });
             // Task.Run returns at once, so Exception is almost always null here; later faults are
             // not logged by this check.
             Task task = Task.Run(() => GetFriendlyNames());
@@ -878,6 +881,7 @@ namespace ObriNor.ViewModel
 
             FirmwareManager.Instance.OnDeviceAdded -= FirmwareManager_OnDeviceAdded;
             FirmwareManager.Instance.OnDeviceRemoved -= FirmwareManager_OnDeviceRemoved;
+            Application.Current.Dispatcher.Invoke(() => { Application.Current.MainWindow.Closing -= OnWindowClosing; });
             if (_watcher != null)
             {
                 _watcher.EventArrived -= USBEventArrived;
