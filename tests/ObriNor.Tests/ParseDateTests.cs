@@ -1,4 +1,5 @@
 using System;
+using ObriNor.Extensions;
 using ObriNor.Model.Services;
 using Xunit;
 
@@ -8,7 +9,7 @@ namespace ObriNor.Tests
     {
         private static int Seconds(int year, int month, int day, int hour, int minute, int second)
         {
-            return (int)new DateTime(year, month, day, hour, minute, second).Subtract(new DateTime(1970, 1, 1)).TotalSeconds;
+            return (int)new DateTime(year, month, day, hour, minute, second).ToUnixTimestamp();
         }
 
         [Fact]

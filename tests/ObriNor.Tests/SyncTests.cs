@@ -33,6 +33,19 @@ namespace ObriNor.Tests
             return device;
         }
 
+        /// <summary>
+        /// Queues job as the sync page does and waits for the pod to finish at 100%.
+        /// </summary>
+        private static void UploadToCompletion(DeviceViewModel device, UploadJob job)
+        {
+            ApplicationStateManager.Instance.IsCancelPending = false;
+            device.State = DeviceState.Uploading;
+            UploadManager.Instance.AddJobs(new[] { job }.ToList());
+
+            Assert.True(TestPod.WaitUntil(() => device.State == DeviceState.Complete), device.State.ToString());
+            Assert.Equal(100, device.Progress);
+        }
+
         [Fact]
         public async Task NewSessionIsCompressedUploadedAndProcessed()
         {
@@ -49,12 +62,7 @@ namespace ObriNor.Tests
                 Assert.Equal(new[] { FirstFile, SecondFile }, zip.Entries.Select(e => e.Name).OrderBy(n => n));
             }
 
-            ApplicationStateManager.Instance.IsCancelPending = false;
-            device.State = DeviceState.Uploading;
-            UploadManager.Instance.AddJobs(new[] { job }.ToList());
-
-            Assert.True(TestPod.WaitUntil(() => device.State == DeviceState.Complete), device.State.ToString());
-            Assert.Equal(100, device.Progress);
+            UploadToCompletion(device, job);
             Assert.True(TestPod.WaitUntil(() => UnitService.IsSyncComplete(podID, (int)job.SessionTime)));
             Assert.Throws<InvalidDataException>(() => UnitService.IsSyncComplete(podID, 12345));
 
@@ -87,12 +95,7 @@ namespace ObriNor.Tests
             var job = Assert.Single(await device.CompressData());
             Assert.Equal(3, job.ExistingChunks.Count);
 
-            ApplicationStateManager.Instance.IsCancelPending = false;
-            device.State = DeviceState.Uploading;
-            UploadManager.Instance.AddJobs(new[] { job }.ToList());
-
-            Assert.True(TestPod.WaitUntil(() => device.State == DeviceState.Complete), device.State.ToString());
-            Assert.Equal(100, device.Progress);
+            UploadToCompletion(device, job);
             Assert.True(TestPod.WaitUntil(() => UnitService.GetDeviceHistory(new[] { podID }.ToList()).Result.Completed.Any()));
             var after = UnitService.GetDeviceHistory(new[] { podID }.ToList()).Result.Completed.Single().Chunks;
             Assert.Equal(before.Take(2).Select(c => c.CRC), after.Take(2).Select(c => c.CRC));
