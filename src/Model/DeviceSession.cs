@@ -113,10 +113,10 @@ namespace ObriNor.Model
 
         public override int GetHashCode()
         {
-            // Throws NullReferenceException if any of these four properties is null, and HRAddress
-            // is not included even though Equals compares it.
-            return BleAddress.GetHashCode() + BlePassword.GetHashCode() ^ 3
-                        + BleName.GetHashCode() ^ 5 + Settings.GetHashCode() ^ 7;
+            // A null property hashes as an empty one. HRAddress is not included even though Equals
+            // compares it, which still gives equal objects equal hashes.
+            return (BleAddress ?? string.Empty).GetHashCode() + (BlePassword ?? string.Empty).GetHashCode() ^ 3
+                        + (BleName ?? string.Empty).GetHashCode() ^ 5 + (Settings ?? string.Empty).GetHashCode() ^ 7;
         }
 
         #endregion Overides
@@ -148,19 +148,29 @@ namespace ObriNor.Model
                 throw new ArgumentNullException("settings");
             }
 
+            // The file is a fixed 28-byte layout of four 6-byte fields followed by one 4-byte
+            // field, and each value must be exactly twice that many hex digits or ToBytes throws.
+            // Every field is converted before the file is opened, so a refused value leaves the
+            // existing file as it was.
+            byte[][] fields =
+            {
+                ToBytes(SanitizeData(settings.BleAddress), 6),
+                ToBytes(SanitizeData(settings.BlePassword), 6),
+                ToBytes(SanitizeData(settings.BleName), 6),
+                ToBytes(SanitizeData(settings.HRAddress), 6),
+                // Settings is not sanitized, so an empty value makes ToBytes return null and is
+                // refused like a value of the wrong length.
+                ToBytes(settings.Settings, 4) ?? throw new ArgumentException("Check value")
+            };
+
             using (FileStream fs = File.Create(Path.Combine(path, Filename)))
             {
                 using (BinaryWriter writer = new BinaryWriter(fs))
                 {
-                    // The file is a fixed 28-byte layout of four 6-byte fields followed by one
-                    // 4-byte field, and each value must be exactly twice that many hex digits or
-                    // ToBytes throws.
-                    writer.Write(ToBytes(SanitizeData(settings.BleAddress), 6));
-                    writer.Write(ToBytes(SanitizeData(settings.BlePassword), 6));
-                    writer.Write(ToBytes(SanitizeData(settings.BleName), 6));
-                    writer.Write(ToBytes(SanitizeData(settings.HRAddress), 6));
-                    // Settings is not sanitized, so an empty value makes ToBytes return null.
-                    writer.Write(ToBytes(settings.Settings, 4));
+                    foreach (byte[] field in fields)
+                    {
+                        writer.Write(field);
+                    }
                     writer.Flush();
                     writer.Close();
                 }
@@ -226,10 +236,9 @@ namespace ObriNor.Model
                 return null;
             }
 
-            // An odd-length string is truncated by integer division, so 13 characters count as 6
-            // bytes and the last digit is dropped.
+            // An odd-length string is refused too, so no digit is dropped.
             int count = value.Length / 2;
-            if (count != expectedBytes)
+            if (value.Length != expectedBytes * 2)
             {
                 throw new ArgumentException("Check value");
             }

@@ -53,9 +53,13 @@ namespace ObriNor.Model
         /// </summary>
         public async void SearchForDFU()
         {
-            if (_isSleeping) return;
-            _isSleeping = true;
-            Thread.Sleep(ScanDelay);
+            lock (_lock)
+            {
+                if (_isSleeping) return;
+                _isSleeping = true;
+            }
+            // The wait does not hold the calling thread.
+            await Task.Delay(ScanDelay);
             _isSleeping = false;
 
             // Device enumeration runs on a pool thread.

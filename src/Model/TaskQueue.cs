@@ -27,9 +27,8 @@ namespace ObriNor.Model
 
         public void Dispose()
         {
-            // Clearing outside the lock drops queued work before the exit markers are added behind
-            // it.
-            _taskQueue.Clear();
+            // Queued work is dropped, under the lock, before the exit markers are added behind it.
+            Clear();
 
             // Enqueue one null task per worker to make each exit.
             foreach (Thread thread in _workers)

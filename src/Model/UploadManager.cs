@@ -45,17 +45,21 @@ namespace ObriNor.Model
 
         public void Upload(UploadJob job)
         {
+            bool failed = false;
             UnitService.SendFiles(job, maxChunkSize, (fileSize, error) =>
             {
                 if (error != null)
                 {
+                    // A failed upload is reported as such and is not sent for processing.
+                    failed = true;
                     if (error is AccessDeniedException)
                     {
                         // Access denied empties the whole queue, so no other pending device
                         // uploads run under the same credentials.
                         _uploadQueue.Clear();
-                        // This callback runs without a null check on UpdateProgress, unlike the
-                        // success branch.
+                    }
+                    if (job.UpdateProgress != null)
+                    {
                         job.UpdateProgress(-1);
                     }
                 }
@@ -68,16 +72,15 @@ namespace ObriNor.Model
                 }
             });
 
-            if (!ApplicationStateManager.Instance.IsCancelPending)
+            if (!failed && !ApplicationStateManager.Instance.IsCancelPending)
             {
                 var processTask = Task.Run(() => UnitService.SendProcessRequest(job));
 
-                // The task is checked at once without waiting, so this only logs a fault that has
-                // already happened.
-                if (processTask.Exception != null)
+                // The request runs on without being waited for; a fault is logged once it ends.
+                processTask.ContinueWith(t =>
                 {
-                    Log.Error(processTask.Exception);
-                }
+                    Log.Error(t.Exception);
+                }, TaskContinuationOptions.OnlyOnFaulted);
             }
         }
 

@@ -49,6 +49,7 @@ namespace ObriNor.Tests
         [Fact]
         public async Task LatestFirmwareVersionAndFirmwareAreFetched()
         {
+            _server.LogIn();
             Assert.Equal("2.14", await FirmwareManager.Instance.GetCurrentVersion());
 
             var firmware = (JObject)await UnitService.GetLatestFirmware();
@@ -68,6 +69,8 @@ namespace ObriNor.Tests
                 Assert.Null(await UnitService.RequestFriendlyName(ServerFixture.KnownPod));
                 Assert.Null(await UnitService.GetDeviceHistory(new List<string> { ServerFixture.KnownPod }));
                 Assert.False(await UnitService.UpdateAssoicatedPlayer(702, ServerFixture.KnownPod));
+                Assert.Null(await UnitService.GetLatestFirmwareVersion());
+                Assert.Null(await UnitService.GetLatestFirmware());
             }
             finally
             {

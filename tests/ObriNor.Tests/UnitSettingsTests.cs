@@ -32,15 +32,19 @@ namespace ObriNor.Tests
             Assert.Equal("000000000000", read.HRAddress);
             Assert.Equal("01020304", read.Settings);
             Assert.False(settings.Equals(read));
+            Assert.Equal(new UnitSettings().GetHashCode(), new UnitSettings().GetHashCode());
         }
 
         [Fact]
         public void WrongLengthValueIsRefusedAndMissingFileReadsAsNone()
         {
             var pod = NewFolder();
+            Assert.True(new UnitSettings { BleAddress = "0A1B2C3D4E5F", Settings = "01020304" }.SaveSettings(pod));
             var settings = new UnitSettings { BleAddress = "0A1B2C3D4E", Settings = "01020304" };
 
             Assert.Throws<ArgumentException>(() => settings.SaveSettings(pod));
+            Assert.Throws<ArgumentException>(() => new UnitSettings { Settings = "" }.SaveSettings(pod));
+            Assert.Equal("0A1B2C3D4E5F", UnitSettings.ReadSettings(pod).BleAddress);
             Assert.Throws<ArgumentNullException>(() => UnitSettings.SaveSettings("", settings));
 
             UnitSettings.ClearExisting(pod);

@@ -69,8 +69,11 @@ namespace ObriNor.Model.Services
             using (HttpWebResponse response = (HttpWebResponse)request.GetResponse())
             using (System.IO.Stream stream = response.GetResponseStream())
             {
-                // The image is built from the stream before the stream is closed.
-                img = System.Drawing.Image.FromStream(stream);
+                // The image needs its stream open for as long as it lives, so it is built from a
+                // copy in memory that is not closed with the response.
+                var memory = new System.IO.MemoryStream();
+                stream.CopyTo(memory);
+                img = System.Drawing.Image.FromStream(memory);
             }
 
             return img;

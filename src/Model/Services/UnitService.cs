@@ -141,9 +141,9 @@ namespace ObriNor.Model.Services
             {
                 try
                 {
+                    client.DefaultRequestHeaders.Add("x-xsrf-token", ApplicationStateManager.Instance.Token);
                     var response = await client.PostAsync(ServiceLocations.Instance.GetFirmwareVersion, null);
                     string resStr = await response.Content.ReadAsStringAsync();
-                    client.DefaultRequestHeaders.Add("x-xsrf-token", ApplicationStateManager.Instance.Token);
                     ServiceResponse srvceResponse = JsonConvert.DeserializeObject<ServiceResponse>(resStr);
                     if (srvceResponse != null && srvceResponse.Status == 1)
                     {
@@ -170,9 +170,9 @@ namespace ObriNor.Model.Services
             {
                 try
                 {
+                    client.DefaultRequestHeaders.Add("x-xsrf-token", ApplicationStateManager.Instance.Token);
                     var response = await client.PostAsync(ServiceLocations.Instance.GetFirmware, null);
                     string resStr = await response.Content.ReadAsStringAsync();
-                    client.DefaultRequestHeaders.Add("x-xsrf-token", ApplicationStateManager.Instance.Token);
                     ServiceResponse srvceResponse = JsonConvert.DeserializeObject<ServiceResponse>(resStr);
                     if (srvceResponse != null && srvceResponse.Status == 1)
                     {
@@ -839,8 +839,8 @@ namespace ObriNor.Model.Services
                     var dirInfo = new DirectoryInfo(path);
 
                     var suspiciousFolders = new HashSet<string>();
-                    // Folders are scanned in parallel, but suspiciousFolders is a plain HashSet
-                    // and podData.sessions is added to from several threads.
+                    // Folders are scanned in parallel, so every add to suspiciousFolders and
+                    // podData.sessions is made under a lock on that collection.
                     Parallel.ForEach(Directory.GetDirectories(path), (directory, state) =>
                      {
                          var folderName = Path.GetFileName(directory);
@@ -860,8 +860,7 @@ namespace ObriNor.Model.Services
                          try
                          {
                              // When this throws a general exception, files stays null; the folder
-                             // is marked suspicious and scanning goes on. The "ptek" branch below
-                             // then reads files without a null check.
+                             // is marked suspicious and scanning goes on without its files.
                              var numFiles = Directory.GetFiles(directory).Where(s => s.EndsWith("txt") == false).Count();
                              files = Directory.GetFiles(directory, "*.dat", SearchOption.AllDirectories)
                              .Where(s => s.Contains("rdat") || s.Contains("rdax") || s.Contains("Snapshot")).ToArray();
@@ -873,7 +872,7 @@ namespace ObriNor.Model.Services
                              // data files are searched in all subfolders.
                              if (numFiles > 0 && numFiles != (files.Length + 1))
                              {
-                                 suspiciousFolders.Add(folderName);
+                                 lock (suspiciousFolders) suspiciousFolders.Add(folderName);
                              }
                          }
                          catch (DirectoryNotFoundException)
@@ -887,7 +886,7 @@ namespace ObriNor.Model.Services
                          catch (Exception e)
                          {
                              Console.WriteLine(e);
-                             suspiciousFolders.Add(folderName);
+                             lock (suspiciousFolders) suspiciousFolders.Add(folderName);
                          }
                          var sess = new DeviceSession();
                          sess.TotalDiskSpace = (int)totalDiskSpace;
@@ -898,7 +897,7 @@ namespace ObriNor.Model.Services
                          // ignored.
                          if (folderName.ToLower().StartsWith("ptek"))
                          {
-                             var snapshotFile = files.Where(re => re.ToLower().Contains("snapshot")).FirstOrDefault();
+                             var snapshotFile = files?.Where(re => re.ToLower().Contains("snapshot")).FirstOrDefault();
                              if (snapshotFile != null)
                              {
                                  var bytes = File.ReadAllBytes(snapshotFile);
@@ -952,7 +951,7 @@ namespace ObriNor.Model.Services
                                          // file's size is left out of the total.
                                          if (e.Message.Contains("corrupted"))
                                          {
-                                             suspiciousFolders.Add(folderName);
+                                             lock (suspiciousFolders) suspiciousFolders.Add(folderName);
                                          }
                                      }
                                      catch (Exception)
@@ -968,7 +967,7 @@ namespace ObriNor.Model.Services
                                  sess.Files = files;
                                  sess.DeviceUID = descriptor.DeviceUID;
                                  sess.DeviceFirmware = descriptor.FirmwareVersion;
-                                 podData.sessions.Add(sess);
+                                 lock (podData.sessions) podData.sessions.Add(sess);
                              }
                              else
                              {
@@ -976,7 +975,7 @@ namespace ObriNor.Model.Services
                                  // folder cannot be linked to a unit and is marked suspicious.
                                  if (sess.TotalSize > 0)
                                  {
-                                     suspiciousFolders.Add(folderName);
+                                     lock (suspiciousFolders) suspiciousFolders.Add(folderName);
                                  }
                              }
                          }
@@ -1437,7 +1436,7 @@ namespace ObriNor.Model.Services
                             }
                             else
                             {
-                                using (Stream input = new FileStream(filename, FileMode.Open))
+                                using (Stream input = new FileStream(filename, FileMode.Open, FileAccess.Read))
                                 {
                                     using (StreamWriter writer = new StreamWriter(zipEntry.Open()))
                                     {

@@ -518,6 +518,9 @@ namespace ObriNor.Model.Services
                                 callback.Invoke(null, null);
                                 return;
                             }
+                            // An empty reply is a rejected token too, so the caller always hears back.
+                            callback.Invoke(null, null);
+                            return;
                         }
                         catch (Exception e) {
                             callback.Invoke(null, e);
