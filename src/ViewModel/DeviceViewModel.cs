@@ -58,13 +58,15 @@ namespace ObriNor.ViewModel
             RequestChangePlayerCommand = new RelayCommand(RequestChangePlayer);
 
             // The scan runs on a pool thread, so State, Message and the other change notifications
-            // are raised off the UI thread.
+            // are raised off the UI thread. A scan that fails, e.g. on a failed server request, is
+            // logged once it ends and leaves the pod in an error state rather than Scanning.
             var task = Task.Run(() => ScanUnit());
-            if (task.Exception != null)
+            task.ContinueWith(t =>
             {
                 Log.Error("Exception raised when preparing a device");
-                Log.Error(task.Exception);
-            }
+                Log.Error(t.Exception);
+                State = DeviceState.ErrorDeviceAccess;
+            }, TaskContinuationOptions.OnlyOnFaulted);
        
         }
 

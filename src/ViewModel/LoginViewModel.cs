@@ -66,8 +66,8 @@ namespace ObriNor.ViewModel
                         }
                     }
 
-                    // The task is not awaited, so the Exception check below runs at once and
-                    // normally sees null; failures inside the task are not reported there.
+                    // The task is not awaited; a fault is reported by the continuation below once
+                    // it ends.
                     var t = Task.Run(() => _loginService.LoginWithToken(token, (user, exp) =>
                     {
                         // On success the page change returns early, leaving IsBusy true because
@@ -90,19 +90,17 @@ namespace ObriNor.ViewModel
                         IsBusy = false;
                     }));
 
-                    if (t.Exception != null)
+                    t.ContinueWith(f =>
                     {
-                        Log.Error(t.Exception);
+                        Log.Error(f.Exception);
                         ErrorMessage = Resources.ConnectionError;
                         IsError = true;
                         IsBusy = false;
-                    }
-                    else
-                    {
-                        // Runs while the token login may still be in flight, so this value can
-                        // later be overwritten by the session token from the callback.
-                        ApplicationStateManager.Instance.Token = token;
-                    }
+                    }, TaskContinuationOptions.OnlyOnFaulted);
+
+                    // Runs while the token login may still be in flight, so this value can later
+                    // be overwritten by the session token from the callback.
+                    ApplicationStateManager.Instance.Token = token;
                 }
             }
         }

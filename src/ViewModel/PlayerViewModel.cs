@@ -15,7 +15,7 @@ namespace ObriNor.ViewModel
             _player = player;
 
             // Image URL is built from the ID, so it must be rebuilt whenever PlayerID changes.
-            Image = string.Format(ServiceLocations.Instance.ImageFormat, _player.PlayerID);            
+            Image = string.Format(ServiceLocations.Instance.ImageFormat, PlayerID);
         }
 
         public int PlayerID

@@ -227,15 +227,14 @@ namespace ObriNor.ViewModel
             // Closing the window from the system raises only Closing; the page may be built off the
             // UI thread, so the handler is registered through the dispatcher.
             Application.Current.Dispatcher.Invoke(() => { Application.Current.MainWindow.Closing += OnWindowClosing; });
-            // Task.Run returns at once, so Exception is almost always null here; later faults are
-            // not logged by this check.
+            // Task.Run returns at once, so a fault is logged once the task ends.
             Task task = Task.Run(() => GetFriendlyNames());
 
-            if (task.Exception != null)
+            task.ContinueWith(t =>
             {
                 Log.Error("Exception raised attempting to get friendly names");
-                Log.Error(task.Exception);
-            }
+                Log.Error(t.Exception);
+            }, TaskContinuationOptions.OnlyOnFaulted);
 
             if (!string.IsNullOrEmpty(ServiceLocations.Instance.UserHomeServer))
             {
@@ -314,11 +313,11 @@ namespace ObriNor.ViewModel
         private void SaveDevice()
         {
             Task task = Task.Run(() => SaveDeviceName());
-            if (task.Exception != null)
+            task.ContinueWith(t =>
             {
                 Log.Error("Failed to save device settings");
-                Log.Error(task.Exception);
-            }
+                Log.Error(t.Exception);
+            }, TaskContinuationOptions.OnlyOnFaulted);
         }
 
         public void Cancel()
@@ -331,11 +330,11 @@ namespace ObriNor.ViewModel
         {
             Task task = Task.Run(() => CheckProcessing());
 
-            if (task.Exception != null)
+            task.ContinueWith(t =>
             {
                 Log.Error("Failed to start processing request");
-                Log.Error(task.Exception);
-            }
+                Log.Error(t.Exception);
+            }, TaskContinuationOptions.OnlyOnFaulted);
         }
 
         private void USBEventArrived(object sender, System.Management.EventArrivedEventArgs e)
@@ -355,8 +354,7 @@ namespace ObriNor.ViewModel
             // Rescans devices after the unit list is refreshed, whether or not the refresh failed.
             asyncTask.ContinueWith((t) => RefreshScan(Devices));
 
-            if (asyncTask.Exception != null)
-                Log.Error(asyncTask.Exception);
+            asyncTask.ContinueWith((t) => Log.Error(t.Exception), TaskContinuationOptions.OnlyOnFaulted);
         }
 
         #region Commands
@@ -710,6 +708,7 @@ namespace ObriNor.ViewModel
                 //if doing a firmware update we don't need to update the GUI to prevent flickering
                 if (FirmwareManager.Instance.Devices.Count > 0)
                 {
+                    _ignore = false;
                     return;
                 }
 
@@ -738,8 +737,8 @@ namespace ObriNor.ViewModel
 
                 }
 
-                // Reached only on the normal path; the early returns above leave _ignore as it
-                // was.
+                // The early returns before the lock leave _ignore as it was; once set, it is
+                // cleared on every way out of this lock.
                 _ignore = false;
             }
         }
@@ -842,13 +841,18 @@ namespace ObriNor.ViewModel
 
         public void OrderUnits()
         {
-            lock (_lock)
+            // A scan holds the lock while it waits for the UI thread, so the lock is taken off the
+            // UI thread and the copy is made on it.
+            Task.Run(() =>
             {
-                // Replaces the collection with a sorted copy; names that are not numbers sort as
-                // 0. Bindings update only through the raised Devices change.
-                _devices = new ObservableCollection<DeviceViewModel>(from i in Devices orderby ((IsNumeric(i.FriendlyName) ? int.Parse(i.FriendlyName) : 0)) select i);
-            }
-            RaisePropertyChanged("Devices");
+                lock (_lock)
+                {
+                    // Replaces the collection with a sorted copy; names that are not numbers sort as
+                    // 0. Bindings update only through the raised Devices change.
+                    Application.Current.Dispatcher.Invoke(() => _devices = new ObservableCollection<DeviceViewModel>(from i in Devices orderby ((IsNumeric(i.FriendlyName) ? int.Parse(i.FriendlyName) : 0)) select i));
+                }
+                RaisePropertyChanged("Devices");
+            });
         }
 
         public bool IsNumeric(string val)

@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading.Tasks;
 using ObriNor.Model;
 using ObriNor.Model.Services;
@@ -59,6 +61,30 @@ namespace ObriNor.Tests
             Assert.Equal("0A1B2C3D4E5F", settings.BleAddress);
             Assert.Equal("01000A00", settings.Settings);
             Assert.Equal("Session0002", _server.Server.GetSuspiciousFolders(ServerFixture.KnownPod));
+        }
+
+        [Fact]
+        public async Task PodScannedWhileTheServerIsUnreachableEndsInErrorDeviceAccess()
+        {
+            _server.LogIn();
+            var players = await LoadPlayers();
+            var pod = new TestPod();
+            pod.AddSession("Session0001", ServerFixture.KnownPod, 1000, "rdat150301_100000.dat", "rdat150301_110000.dat");
+            var closed = new TcpListener(IPAddress.Loopback, 0);
+            closed.Start();
+            closed.Stop();
+            var homeServer = ServiceLocations.Instance.UserHomeServer;
+            ServiceLocations.Instance.UserHomeServer = string.Format("http://127.0.0.1:{0}/api", ((IPEndPoint)closed.LocalEndpoint).Port);
+            try
+            {
+                var device = new DeviceViewModel(pod.Path, players);
+
+                Assert.True(TestPod.WaitUntil(() => device.State == DeviceState.ErrorDeviceAccess), device.State.ToString());
+            }
+            finally
+            {
+                ServiceLocations.Instance.UserHomeServer = homeServer;
+            }
         }
 
         [Fact]

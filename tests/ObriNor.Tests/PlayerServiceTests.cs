@@ -2,6 +2,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using ObriNor.Model;
 using ObriNor.Model.Services;
+using ObriNor.ViewModel;
 using Xunit;
 
 namespace ObriNor.Tests
@@ -25,6 +26,7 @@ namespace ObriNor.Tests
 
             Assert.Equal(new[] { "Alex Moore", "Jo Park", "Sam Reid" }, players.Select(p => p.Name));
             Assert.Equal(702, players[0].PlayerID);
+            Assert.Equal(-1, new PlayerViewModel(null).PlayerID);
         }
     }
 }
