@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Net.Http;
 using System.Reflection;
 using System.Threading.Tasks;
+using ObriNor.Extensions;
 using ObriNor.Model.Services;
 using log4net;
 
@@ -77,10 +78,7 @@ namespace ObriNor.Model
                 var processTask = Task.Run(() => UnitService.SendProcessRequest(job));
 
                 // The request runs on without being waited for; a fault is logged once it ends.
-                processTask.ContinueWith(t =>
-                {
-                    Log.Error(t.Exception);
-                }, TaskContinuationOptions.OnlyOnFaulted);
+                processTask.FireAndForget();
             }
         }
 

@@ -354,7 +354,7 @@ namespace ObriNor.ViewModel
             // Rescans devices after the unit list is refreshed, whether or not the refresh failed.
             asyncTask.ContinueWith((t) => RefreshScan(Devices));
 
-            asyncTask.ContinueWith((t) => Log.Error(t.Exception), TaskContinuationOptions.OnlyOnFaulted);
+            asyncTask.FireAndForget();
         }
 
         #region Commands

@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Threading.Tasks;
 using ObriNor.Model;
 using ObriNor.Model.Services;
@@ -70,11 +68,8 @@ namespace ObriNor.Tests
             var players = await LoadPlayers();
             var pod = new TestPod();
             pod.AddSession("Session0001", ServerFixture.KnownPod, 1000, "rdat150301_100000.dat", "rdat150301_110000.dat");
-            var closed = new TcpListener(IPAddress.Loopback, 0);
-            closed.Start();
-            closed.Stop();
             var homeServer = ServiceLocations.Instance.UserHomeServer;
-            ServiceLocations.Instance.UserHomeServer = string.Format("http://127.0.0.1:{0}/api", ((IPEndPoint)closed.LocalEndpoint).Port);
+            ServiceLocations.Instance.UserHomeServer = string.Format("http://127.0.0.1:{0}/api", ServerFixture.FreePort());
             try
             {
                 var device = new DeviceViewModel(pod.Path, players);

@@ -22,17 +22,25 @@ namespace ObriNor.Tests
 
         public ServerFixture()
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-
+            var port = FreePort();
             Server = new UploaderServer(string.Format("http://127.0.0.1:{0}/", port));
             Server.Start();
             Properties.Settings.Default["ServerURL"] = string.Format("http://127.0.0.1:{0}/api", port);
         }
 
         public UploaderServer Server { get; }
+
+        /// <summary>
+        /// A 127.0.0.1 port that nothing listens on.
+        /// </summary>
+        public static int FreePort()
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            return port;
+        }
 
         /// <summary>
         /// Logs in the way UserServices.Login does and keeps the session the way the login page
