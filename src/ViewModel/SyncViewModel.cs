@@ -199,10 +199,10 @@ namespace ObriNor.ViewModel
         public SyncViewModel()
         {
 
-            var _playerService = new PlayerService();
+            var playerService = new PlayerService();
             // Players load asynchronously; USB watching only starts in PlayersLoaded, so device
             // models are never built before Players exists.
-            TaskExtension.FireAndForget(_playerService.GetPlayers(ApplicationStateManager.Instance.UserID, PlayersLoaded));
+            TaskExtension.FireAndForget(playerService.GetPlayers(ApplicationStateManager.Instance.UserID, PlayersLoaded));
 
             
             LogOutCommand = new RelayCommand(LogOut);
@@ -810,7 +810,7 @@ namespace ObriNor.ViewModel
             {
                 // The server is updated first; the local assignment changes only if that call
                 // returns.
-                await UnitService.UpdateAssoicatedPlayer(player.PlayerID, _currentDevice.DeviceUID);
+                await UnitService.UpdateAssociatedPlayer(player.PlayerID, _currentDevice.DeviceUID);
                 Application.Current.Dispatcher.Invoke(() =>
                 {
                     _currentDevice.Player = player;

@@ -25,7 +25,7 @@ namespace ObriNor.Tests
             var pod = TestPod.NewDeviceID();
             Assert.Null((await UnitService.RegisterDevice(pod, "2.10")).Player);
 
-            Assert.True(await UnitService.UpdateAssoicatedPlayer(703, pod));
+            Assert.True(await UnitService.UpdateAssociatedPlayer(703, pod));
 
             var response = await UnitService.RegisterDevice(pod, "2.10");
             Assert.True(response.IsValidUnit);
@@ -68,7 +68,7 @@ namespace ObriNor.Tests
                 Assert.Null(await UnitService.GetSettings(ServerFixture.KnownPod));
                 Assert.Null(await UnitService.RequestFriendlyName(ServerFixture.KnownPod));
                 Assert.Null(await UnitService.GetDeviceHistory(new List<string> { ServerFixture.KnownPod }));
-                Assert.False(await UnitService.UpdateAssoicatedPlayer(702, ServerFixture.KnownPod));
+                Assert.False(await UnitService.UpdateAssociatedPlayer(702, ServerFixture.KnownPod));
                 Assert.Null(await UnitService.GetLatestFirmwareVersion());
                 Assert.Null(await UnitService.GetLatestFirmware());
             }

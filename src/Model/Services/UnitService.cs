@@ -194,7 +194,7 @@ namespace ObriNor.Model.Services
         /// <param name="deviceUID">Device UID</param>
         /// <returns>True if successful</returns>
 
-        public async static Task<bool> UpdateAssoicatedPlayer(int playerID, string deviceUID)
+        public async static Task<bool> UpdateAssociatedPlayer(int playerID, string deviceUID)
         {
             using (var client = new HttpClient())
             {
@@ -763,10 +763,10 @@ namespace ObriNor.Model.Services
                             // "Session" folders are looked up first by the number left after
                             // removing "Session"; when that file is absent, the name with "Ptek"
                             // removed is used.
-                            var conBaseName = File.Exists(currDescPath) ? currDescPath : legacyDescPath;
-                            if (File.Exists(conBaseName))
+                            var descPath = File.Exists(currDescPath) ? currDescPath : legacyDescPath;
+                            if (File.Exists(descPath))
                             {
-                                var text = File.ReadAllText(conBaseName);
+                                var text = File.ReadAllText(descPath);
                                 if (!string.IsNullOrEmpty(text))
                                 {
                                     var parts = text.Split(',');
