@@ -618,7 +618,7 @@ namespace ObriNor.ViewModel
 
             // _current sums increments from all of this device's jobs. For example, 500000 of
             // 2000000 bytes gives 25, and reaching 100 marks the device Complete.
-            Progress = (int)(((double) _current / (double) _totalData) *100.0);
+            Progress = (int)(((double) _current / _totalData) *100.0);
             if (Progress >= 100)
             {
                 State = DeviceState.Complete;

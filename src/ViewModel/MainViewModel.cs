@@ -32,7 +32,7 @@ namespace ObriNor.ViewModel
             _dispatcher = Dispatcher.CurrentDispatcher;
             // Starts polling immediately on a thread-pool thread, every PollingTime milliseconds
             // (5000 = 5 s).
-            _internetCheckTimer = new Timer(CheckConnection, null, 0, PollingTime);
+            _internetCheckTimer = new Timer(CheckConnection, null, PollingStart, PollingTime);
 
             DisplayName = ApplicationStateManager.Instance.DisplayName;
             Version = String.Format(Resources.Version, ApplicationStateManager.Instance.AppVersion);
