@@ -1,7 +1,7 @@
 /*
   In App.xaml:
   <Application.Resources>
-      <vm:ViewModelLocator xmlns:vm="clr-namespace:ObriNor"
+      <vm:ViewModelLocator xmlns:vm="clr-namespace:ObriNor.ViewModel"
                            x:Key="Locator" />
   </Application.Resources>
   

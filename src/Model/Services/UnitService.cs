@@ -1458,7 +1458,7 @@ namespace ObriNor.Model.Services
             Console.WriteLine(deviceSession.SessionFolder + " " + watch.ElapsedMilliseconds);
             return outputZip;
         }
-    }
 
-    #endregion//COMPRESSION
+        #endregion//COMPRESSION
+    }
 }
